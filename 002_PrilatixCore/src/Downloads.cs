@@ -6,6 +6,39 @@ namespace Prilatix.Core;
 public sealed class Downloads(HttpClient http)
 {
     /// <summary>
+    /// A cache file whose size and hash already match is used as it is. Otherwise the file is
+    /// streamed into a temporary sibling of cache and moved there only once it matches.
+    /// </summary>
+    public async Task Fetch(PackFile f, string cache, IProgress<Transfer>? progress, CancellationToken ct)
+    {
+        string hash = f.Sha256.ToLowerInvariant();
+        if (File.Exists(cache) && new FileInfo(cache).Length == f.Size && await Hash(cache, ct) == hash) return;
+        Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
+        string temp = cache + "." + Guid.NewGuid().ToString("N") + ".part";
+        try
+        {
+            using (var r = await http.GetAsync(f.Url, HttpCompletionOption.ResponseHeadersRead, ct))
+            {
+                r.EnsureSuccessStatusCode();
+                await using var input = await r.Content.ReadAsStreamAsync(ct);
+                await using var output = File.Create(temp);
+                var buffer = new byte[1 << 17];
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                long bytes = 0; int read;
+                while ((read = await input.ReadAsync(buffer, ct)) > 0)
+                {
+                    await output.WriteAsync(buffer.AsMemory(0, read), ct); bytes += read;
+                    progress?.Report(new("Descargando " + f.Path, bytes, f.Size, bytes / Math.Max(watch.Elapsed.TotalSeconds, 0.001)));
+                }
+            }
+            if (new FileInfo(temp).Length != f.Size || await Hash(temp, ct) != hash)
+                throw new IOException("Descarga dañada: " + f.Path + ". Probá de nuevo más tarde.");
+            File.Move(temp, cache, true);
+        }
+        finally { if (File.Exists(temp)) File.Delete(temp); }
+    }
+
+    /// <summary>
     /// Returns the SHA-256 of the file as 64 lowercase hex characters, even for an empty file.
     /// </summary>
     public static async Task<string> Hash(string path, CancellationToken ct = default)

@@ -5,7 +5,7 @@ public sealed record Installed(string Edition,string Version,string Release,List
 /// <summary>
 /// Unknown Total (&lt;=0) reports 0; 150 of 100 bytes clamps to 100.
 /// </summary>
-public sealed record Transfer(string Message,long Bytes,long Total,double BytesPerSecond){public double Percent=>Total<=0?0:Math.Clamp(100.0*Bytes/Total,0,100);}
+public sealed record Transfer(string Message,long Bytes,long Total,double BytesPerSecond=0){public double Percent=>Total<=0?0:Math.Clamp(100.0*Bytes/Total,0,100);}
 public static class JsonIO{public static readonly JsonSerializerOptions Options=new(){PropertyNamingPolicy=JsonNamingPolicy.CamelCase,PropertyNameCaseInsensitive=true,WriteIndented=true};
 public static T Read<T>(string path)=>JsonSerializer.Deserialize<T>(File.ReadAllText(path),Options)??throw new IOException("Archivo JSON vacío.");
 /// <summary>
