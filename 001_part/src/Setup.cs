@@ -66,6 +66,7 @@ public static class Setup
 
         try
         {
+            if (Path.GetFileName(Assembly.GetExecutingAssembly().Location).Equals("Uninstall.exe", StringComparison.OrdinalIgnoreCase)) return ShowUninstall();
             // Only --test-mode with --silent skips the window. --silent alone changes only how
             // errors are reported.
             if (TestMode && Silent) { Install(false); return 0; }

@@ -25,7 +25,7 @@ catch (Exception ex) { System.IO.File.WriteAllText(System.IO.Path.Combine(e.Args
 Shutdown(); return;
 }
 // The field keeps the mutex until exit; created is false when another instance holds it.
-mutex = new Mutex(true, @"Local\VIVI2SkymonLauncher", out var created);
+mutex = new Mutex(true, @"Local\VIVI2RennenexLauncher", out var created);
 if (!created) {
 System.Windows.MessageBox.Show("El launcher ya está abierto.", "PRILATIX");
 Shutdown();

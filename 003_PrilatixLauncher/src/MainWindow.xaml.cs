@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     {
         Timeout=TimeSpan.FromMinutes(15)
     }; private PackStore store=null!; private PackManifest? manifest; private CancellationTokenSource? operation;
-    private bool busy, gameRunning; private readonly string data=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DORMERIO2Skymon"); private MicrosoftSession? session; private string edition="lite";
+    private bool busy, gameRunning; private readonly string data=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VIVI2Rennenex"); private MicrosoftSession? session; private string edition="lite";
     public MainWindow()
     {
         InitializeComponent(); config=JsonIO.Read<Config>(Path.Combine(AppContext.BaseDirectory,"launcher-config.json")); http.DefaultRequestHeaders.UserAgent.ParseAdd("DORMERIO2Skymon/0.1.0"); store=new(this.data,http);
@@ -146,6 +146,23 @@ public partial class MainWindow : Window
         // Every refresh returns a new refresh token, and it replaces the stored one.
         var refresh=session?.RefreshToken??Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(path),null,System.Security.Cryptography.DataProtectionScope.CurrentUser)); session=await new MicrosoftLogin(http,config.MicrosoftClientId).Refresh(refresh,ct); SaveRefresh(session.RefreshToken); AccountLabel.Text="Conectado como "+session.Username;
     }
+    /// <summary>
+    /// Play: the game's own files are shared under the store's root, while the prepared release is
+    /// the game folder. gameRunning stays set until the game exits.
+    /// </summary>
+    private async Task Launch(Installed current,CancellationToken ct)
+    {
+        SetStatus("Verificando tu cuenta de Microsoft…"); await Authenticate(ct);
+        SetStatus("Verificando archivos del modpack…"); await store.Verify(current,ct); string game=store.Prepare(current);
+        var mc=new MinecraftPath(game){Versions=Path.Combine(store.Root,"minecraft","versions")}; var launcher=new MinecraftLauncher(mc); launcher.ByteProgressChanged+=InstallProgressChanged;
+        var version=await RuntimeVerification.Install(mc,launcher,http,ct);
+        // Indexes follow the MemoryBox items: 0, 1 and 2 are 4, 6 and 8 GB.
+        var process=launcher.BuildProcess(version,new MLaunchOption{Session=new MSession(session!.Username,session.MinecraftToken,session.Uuid){Xuid=session.Xuid},MaximumRamMb=(4+2*MemoryBox.SelectedIndex)*1024,ServerIp=config.ServerHost,ServerPort=config.ServerPort});
+        process.EnableRaisingEvents=true; process.Exited+=(s,e)=>Dispatcher.Invoke(()=>{gameRunning=false;UpdateAction();SetStatus("Minecraft se cerró.");});
+        process.Start(); gameRunning=true;
+        JsonIO.Atomic(Path.Combine(store.EditionRoot(current.Edition),"game.pid"),new PackStore.GamePid(process.Id,process.StartTime.ToUniversalTime().Ticks));
+        SetStatus("Minecraft está abierto. El launcher queda abierto hasta que cierres el juego.");
+    }
     private async void ManualClick(object s,RoutedEventArgs e)=>await Run(async ct=>{await Load(ct);if(manifest is null)return;Safety.Validate(manifest,edition,false);var dlg=new Microsoft.Win32.SaveFileDialog{Filter="Modpack ZIP|*.zip",FileName=$"PRILATIX-SKYMON-{edition}-{manifest.Version}.zip"};if(dlg.ShowDialog()==true){await store.Export(manifest,dlg.FileName,Progress(),ct);SetStatus("Archivo manual verificado y guardado. Usá un launcher con autenticación oficial.");}});
     private void FolderClick(object s,RoutedEventArgs e){var u=Path.Combine(store.EditionRoot(edition),"userdata");Directory.CreateDirectory(u);Open(u);}
     /// <summary>
@@ -178,18 +195,7 @@ public static class RuntimeVerification
         using var http=new HttpClient();
         // One 15-minute deadline covers every download in this check.
         using var ct=new CancellationTokenSource(TimeSpan.FromMinutes(15));
-        await launcher.InstallAsync("1.21.1",ct.Token);
-        var dir=Path.Combine(root,"versions","fabric-loader-0.19.5-1.21.1");
-        Directory.CreateDirectory(dir);
-        var bytes=await http.GetByteArrayAsync("https://meta.fabricmc.net/v2/versions/loader/1.21.1/0.19.5/profile/json",ct.Token);
-        using var doc=JsonDocument.Parse(bytes);
-        // The profile is written under versions/<id> only when its id matches the folder name
-        // CmlLib will resolve.
-        if(doc.RootElement.GetProperty("id").GetString()!="fabric-loader-0.19.5-1.21.1")
-            throw new IOException("Fabric profile mismatch");
-        await File.WriteAllBytesAsync(Path.Combine(dir,"fabric-loader-0.19.5-1.21.1.json"),bytes);
-        await launcher.InstallAsync("fabric-loader-0.19.5-1.21.1",ct.Token);
-        var version=await launcher.GetVersionAsync("fabric-loader-0.19.5-1.21.1",ct.Token);
+        var version=await Install(mc,launcher,http,ct.Token);
         var java=launcher.GetJavaPath(version);
         if(java==null||!File.Exists(java))
             throw new IOException("Java runtime missing");
@@ -197,5 +203,23 @@ public static class RuntimeVerification
         {
             minecraft="1.21.1",loader="0.19.5",java=File.Exists(java),vanilla=File.Exists(Path.Combine(root,"versions","1.21.1","1.21.1.jar")),launchedWindow=false,account="No Microsoft account configured; no offline session created"
         }));
+    }
+    /// <summary>
+    /// The install steps that Run checks and Play uses.
+    /// </summary>
+    public static async Task<MinecraftVersion> Install(MinecraftPath mc,MinecraftLauncher launcher,HttpClient http,CancellationToken ct)
+    {
+        await launcher.InstallAsync("1.21.1",ct);
+        var dir=Path.Combine(mc.Versions,"fabric-loader-0.19.5-1.21.1");
+        Directory.CreateDirectory(dir);
+        var bytes=await http.GetByteArrayAsync("https://meta.fabricmc.net/v2/versions/loader/1.21.1/0.19.5/profile/json",ct);
+        using var doc=JsonDocument.Parse(bytes);
+        // The profile is written under versions/<id> only when its id matches the folder name
+        // CmlLib will resolve.
+        if(doc.RootElement.GetProperty("id").GetString()!="fabric-loader-0.19.5-1.21.1")
+            throw new IOException("Fabric profile mismatch");
+        await File.WriteAllBytesAsync(Path.Combine(dir,"fabric-loader-0.19.5-1.21.1.json"),bytes);
+        await launcher.InstallAsync("fabric-loader-0.19.5-1.21.1",ct);
+        return await launcher.GetVersionAsync("fabric-loader-0.19.5-1.21.1",ct);
     }
 }
