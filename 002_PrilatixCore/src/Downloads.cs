@@ -11,8 +11,8 @@ public sealed class Downloads(HttpClient http)
     /// </summary>
     public async Task Fetch(PackFile f, string cache, IProgress<Transfer>? progress, CancellationToken ct)
     {
-        string hash = f.Sha256.ToLowerInvariant();
-        if (File.Exists(cache) && new FileInfo(cache).Length == f.Size && await Hash(cache, ct) == hash) return;
+        async Task<bool> Matches(string path) => new FileInfo(path).Length == f.Size && await Hash(path, ct) == f.Sha256.ToLowerInvariant();
+        if (File.Exists(cache) && await Matches(cache)) return;
         Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
         string temp = cache + "." + Guid.NewGuid().ToString("N") + ".part";
         try
@@ -31,7 +31,7 @@ public sealed class Downloads(HttpClient http)
                     progress?.Report(new("Descargando " + f.Path, bytes, f.Size, bytes / Math.Max(watch.Elapsed.TotalSeconds, 0.001)));
                 }
             }
-            if (new FileInfo(temp).Length != f.Size || await Hash(temp, ct) != hash)
+            if (!await Matches(temp))
                 throw new IOException("Descarga dañada: " + f.Path + ". Probá de nuevo más tarde.");
             File.Move(temp, cache, true);
         }
