@@ -4,7 +4,6 @@ set -euo pipefail
 cd "$(dirname "$0")"
 rm -rf out
 build() { dotnet build "$@" -c Release -p:DebugType=none; }
-build 002_PrilatixCore -o out/core
 # The installed files: the launcher with its config, Launch.exe, Uninstall.exe and the manifest that Setup checks.
 dotnet publish 003_PrilatixLauncher -c Release -p:DebugType=none -o out/payload
 build 004_part -o out/launch
