@@ -97,6 +97,17 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public async Task UpdateBringsItsOwnPackOverTheOneAnEarlierSessionPlayed()
+    {
+        var v1 = await store.Install(Pack("1.0.0", Serve("resourcepacks/p.zip", "p1")), null, default);
+        store.Prepare(v1);
+        var v2 = await store.Install(Pack("1.1.0", Serve("resourcepacks/p.zip", "p2")), null, default);
+        string game = store.Prepare(v2);
+        Assert.Equal("p2", File.ReadAllText(Path.Combine(game, "resourcepacks", "p.zip")));
+        await store.Verify(v2, default);
+    }
+
+    [Fact]
     public async Task ExportZipsThePackWithItsInstructions()
     {
         string dest = Path.Combine(root, "manual.zip");

@@ -60,7 +60,7 @@ public static class Setup
             // outside Documents and the temp folder.
             if (dir < 0 || dir + 1 >= args.Length) return 2;
             Target = Path.GetFullPath(args[dir + 1]);
-            if (!Target.StartsWith(Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal)), StringComparison.OrdinalIgnoreCase)
+            if (!(Target + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 && !Target.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase)) return 3;
         }
 

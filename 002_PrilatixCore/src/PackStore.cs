@@ -55,7 +55,7 @@ public sealed class PackStore(string dataRoot, HttpClient http)
     /// game. A missing process raises ArgumentException and counts as not running.
     /// </summary>
     public static void EnsureNotRunning(string er)
-    { string p=Path.Combine(er,"game.pid"); if(!File.Exists(p))return; try{GamePid g=JsonIO.Read<GamePid>(p);Process proc=Process.GetProcessById(g.Pid);if(!proc.HasExited&&proc.StartTime.ToUniversalTime().Ticks==g.StartTicks)throw new IOException("Cerrá Minecraft antes de cambiar esta edición.");}catch(ArgumentException){} }
+    { string p=Path.Combine(er,"game.pid"); if(!File.Exists(p))return; try{GamePid g=JsonIO.Read<GamePid>(p);using Process proc=Process.GetProcessById(g.Pid);if(!proc.HasExited&&proc.StartTime.ToUniversalTime().Ticks==g.StartTicks)throw new IOException("Cerrá Minecraft antes de cambiar esta edición.");}catch(ArgumentException){} }
     public sealed record GamePid(int Pid,long StartTicks);
     public async Task Verify(Installed i,CancellationToken ct)
     { string dir=Release(i);PackManifest m=JsonIO.Read<PackManifest>(Path.Combine(dir,"pack.json"));Safety.Validate(m,i.Edition,true);foreach(PackFile f in m.Files.Where(f=>!f.DefaultOnly)){string p=Safety.Child(dir,f.Path);if(!File.Exists(p)||new FileInfo(p).Length!=f.Size||await Downloads.Hash(p,ct)!=f.Sha256.ToLowerInvariant())throw new IOException("Archivo modificado: "+f.Path+". Volvé a instalar la edición para repararla.");} }
@@ -69,10 +69,12 @@ public sealed class PackStore(string dataRoot, HttpClient http)
       PackManifest m=JsonIO.Read<PackManifest>(Path.Combine(r,"pack.json"));foreach(PackFile f in m.Files.Where(f=>f.DefaultOnly)){string local=Safety.Child(u,f.Path);if(!File.Exists(local)){Directory.CreateDirectory(Path.GetDirectoryName(local)!);File.Copy(Safety.Child(r,f.Path),local);}}
       CopyUser(u,r);JsonIO.Atomic(pend,i);return r; }
     public void Capture(Installed i)
-    { string r=Release(i),u=Path.Combine(EditionRoot(i.Edition),"userdata");Safety.NoLinks(r);Directory.CreateDirectory(u);CopyUser(r,u); }
+    { string r=Release(i),u=Path.Combine(EditionRoot(i.Edition),"userdata");Safety.NoLinks(r);Directory.CreateDirectory(u);
+      // Files the release manages stay out of userdata, so an update's own packs are not overwritten with the old ones.
+      PackManifest m=JsonIO.Read<PackManifest>(Path.Combine(r,"pack.json"));CopyUser(r,u,m.Files.Where(f=>!f.DefaultOnly).Select(f=>Safety.Child(r,f.Path)).ToHashSet()); }
     private static readonly string[] UserNames={"options.txt","servers.dat","optionsof.txt","config","screenshots","saves","resourcepacks","shaderpacks","XaeroWaypoints","XaeroWorldMap"};
-    private static void CopyUser(string from,string to){foreach(string n in UserNames){string s=Path.Combine(from,n),d=Path.Combine(to,n);if(File.Exists(s)){if((File.GetAttributes(s)&FileAttributes.ReparsePoint)!=0)throw new IOException("Enlace de archivo no admitido.");Directory.CreateDirectory(Path.GetDirectoryName(d)!);File.Copy(s,d,true);}else if(Directory.Exists(s))CopyTree(s,d);}}
-    private static void CopyTree(string from,string to){Safety.NoLinks(from);Directory.CreateDirectory(to);foreach(string f in Directory.EnumerateFiles(from)){if((File.GetAttributes(f)&FileAttributes.ReparsePoint)!=0)throw new IOException("Enlace no admitido.");File.Copy(f,Path.Combine(to,Path.GetFileName(f)),true);}foreach(string d in Directory.EnumerateDirectories(from))CopyTree(d,Path.Combine(to,Path.GetFileName(d)));}
+    private static void CopyUser(string from,string to,ISet<string>? managed=null){foreach(string n in UserNames){string s=Path.Combine(from,n),d=Path.Combine(to,n);if(File.Exists(s)){if(managed?.Contains(s)==true)continue;if((File.GetAttributes(s)&FileAttributes.ReparsePoint)!=0)throw new IOException("Enlace de archivo no admitido.");Directory.CreateDirectory(Path.GetDirectoryName(d)!);File.Copy(s,d,true);}else if(Directory.Exists(s))CopyTree(s,d,managed);}}
+    private static void CopyTree(string from,string to,ISet<string>? managed){Safety.NoLinks(from);Directory.CreateDirectory(to);foreach(string f in Directory.EnumerateFiles(from)){if(managed?.Contains(f)==true)continue;if((File.GetAttributes(f)&FileAttributes.ReparsePoint)!=0)throw new IOException("Enlace no admitido.");File.Copy(f,Path.Combine(to,Path.GetFileName(f)),true);}foreach(string d in Directory.EnumerateDirectories(from))CopyTree(d,Path.Combine(to,Path.GetFileName(d)),managed);}
     /// <summary>
     /// The archive is built in a .part file and replaces dest only after the zip is closed. Any
     /// leftover part is deleted.

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 // Lanzador minimo: no registra hotkeys, no lee audio y no conserva ventanas: solo inicia la app .NET.
@@ -8,11 +9,11 @@ public static class StartLauncher
 {
     /// <summary>
     /// Wraps each argument in double quotes so paths and arguments containing spaces reach the
-    /// program as single arguments.
+    /// program as single arguments. Backslashes before a quote, or at the end, are doubled.
     /// </summary>
     static string Quote(string s)
     {
-        return "\"" + s.Replace("\\", "\\").Replace("\"", "\\\"") + "\"";
+        return "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", "$1$1\\\""), @"(\\+)\z", "$1$1") + "\"";
     }
 
     [STAThread]
