@@ -70,7 +70,8 @@ public sealed class PackStore(string dataRoot, HttpClient http)
       CopyUser(u,r);JsonIO.Atomic(pend,i);return r; }
     public void Capture(Installed i)
     { string r=Release(i),u=Path.Combine(EditionRoot(i.Edition),"userdata");Safety.NoLinks(r);Directory.CreateDirectory(u);
-      // Files the release manages stay out of userdata, so an update's own packs are not overwritten with the old ones.
+      // Files the release manages stay out of userdata, so an update's own packs are not
+      // overwritten with the old ones.
       PackManifest m=JsonIO.Read<PackManifest>(Path.Combine(r,"pack.json"));CopyUser(r,u,m.Files.Where(f=>!f.DefaultOnly).Select(f=>Safety.Child(r,f.Path)).ToHashSet()); }
     private static readonly string[] UserNames={"options.txt","servers.dat","optionsof.txt","config","screenshots","saves","resourcepacks","shaderpacks","XaeroWaypoints","XaeroWorldMap"};
     private static void CopyUser(string from,string to,ISet<string>? managed=null){foreach(string n in UserNames){string s=Path.Combine(from,n),d=Path.Combine(to,n);if(File.Exists(s)){if(managed?.Contains(s)==true)continue;if((File.GetAttributes(s)&FileAttributes.ReparsePoint)!=0)throw new IOException("Enlace de archivo no admitido.");Directory.CreateDirectory(Path.GetDirectoryName(d)!);File.Copy(s,d,true);}else if(Directory.Exists(s))CopyTree(s,d,managed);}}
