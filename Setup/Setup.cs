@@ -110,8 +110,7 @@ public static class Setup
             install.Click += async (s,e) => {
                 // Install runs on a worker thread, so status changes go through BeginInvoke. The
                 // IsDisposed check drops updates once the window is gone.
-                Action<string> update = text => { if(!f.IsDisposed) f.BeginInvoke(new Action(() => status.Text = text)); };
-                Update = update;
+                Update = text => { if(!f.IsDisposed) f.BeginInvoke(new Action(() => status.Text = text)); };
                 install.Enabled = false;
                 status.Text = "Instalando y verificando archivos…"; f.Refresh();
                 try {
@@ -169,7 +168,7 @@ public static class Setup
             // Cached archives are looked up by the same file names and still go through the hash
             // check.
             if (TestMode && RuntimeCache != null) File.Copy(Path.Combine(RuntimeCache, fileName), downloaded);
-            else using (var client = new System.Net.WebClient())
+            else using (var client = new WebClient())
             using (var input = client.OpenRead(RuntimeFiles[n, 1]))
             using (var output = File.Create(downloaded))
             {
