@@ -9,7 +9,6 @@ namespace Prilatix.Core;
 
 public sealed class PackStore(string dataRoot, HttpClient http)
 {
-    private readonly HttpClient client = http;
     public string Root { get; } = Path.GetFullPath(dataRoot);
     public string EditionRoot(string e) => (e is not ("lite" or "pro")) ? throw new IOException("Edición inválida") : Safety.Child(Root, "instances/" + e);
     public Installed? Current(string e) { string p=Path.Combine(EditionRoot(e),"current.json"); return File.Exists(p)?JsonIO.Read<Installed>(p):null; }
@@ -18,7 +17,7 @@ public sealed class PackStore(string dataRoot, HttpClient http)
     /// Manifests over 8 MiB (8,388,608 bytes) are rejected.
     /// </summary>
     public async Task<PackManifest> Channel(string baseUrl,string e,CancellationToken ct)
-    { Uri u=new(new Uri(baseUrl),e+".json"); if(u.Scheme!="https")throw new IOException("El canal debe usar HTTPS."); byte[]b=await client.GetByteArrayAsync(u,ct); if(b.Length>8_388_608)throw new IOException("Manifiesto demasiado grande."); return JsonSerializer.Deserialize<PackManifest>(b,JsonIO.Options)??throw new IOException("Canal vacío."); }
+    { Uri u=new(new Uri(baseUrl),e+".json"); if(u.Scheme!="https")throw new IOException("El canal debe usar HTTPS."); byte[]b=await http.GetByteArrayAsync(u,ct); if(b.Length>8_388_608)throw new IOException("Manifiesto demasiado grande."); return JsonSerializer.Deserialize<PackManifest>(b,JsonIO.Options)??throw new IOException("Canal vacío."); }
     public async Task<Installed> Install(PackManifest m,IProgress<Transfer>? progress,CancellationToken ct,bool qa=false)
     {
         Safety.Validate(m,m.Edition,qa);
@@ -28,7 +27,7 @@ public sealed class PackStore(string dataRoot, HttpClient http)
         string stage=Path.Combine(er,"staging",Guid.NewGuid().ToString("N")); Directory.CreateDirectory(stage);
         try
         {
-            Downloads download=new(client); int done=0;
+            Downloads download=new(http); int done=0;
             // The cache is keyed by the lowercase hash, so install and export share downloaded
             // files.
             foreach(PackFile f in m.Files){ct.ThrowIfCancellationRequested();string cache=Safety.Child(Root,"cache/"+f.Sha256.ToLowerInvariant()); await download.Fetch(f,cache,progress,ct);string dst=Safety.Child(stage,f.Path);Directory.CreateDirectory(Path.GetDirectoryName(dst)!);File.Copy(cache,dst);progress?.Report(new($"Archivos verificados: {++done}/{m.Files.Count}",done,m.Files.Count));}
@@ -81,5 +80,5 @@ public sealed class PackStore(string dataRoot, HttpClient http)
     /// leftover part is deleted.
     /// </summary>
     public async Task Export(PackManifest m,string dest,IProgress<Transfer>? progress,CancellationToken ct)
-    { Safety.Validate(m,m.Edition,false);Downloads download=new(client);string temp=dest+".part";try{using(ZipArchive zip=ZipFile.Open(temp,ZipArchiveMode.Create)){foreach(PackFile f in m.Files){ct.ThrowIfCancellationRequested();string c=Safety.Child(Root,"cache/"+f.Sha256.ToLowerInvariant());await download.Fetch(f,c,progress,ct);zip.CreateEntryFromFile(c,f.Path);}using StreamWriter w=new(zip.CreateEntry("INSTALACION.txt").Open());w.Write($"PRILATIX SKYMON BETA {m.Edition} {m.Version}\nMinecraft {m.Minecraft}, Fabric {m.Fabric}, Java21. Usar instancia limpia y launcher con autenticación oficial.\nServidor play.game-server.example:25566. No incluye Minecraft ni Java; tu launcher debe obtenerlos de fuentes oficiales.\n");}File.Move(temp,dest,true);}finally{if(File.Exists(temp))File.Delete(temp);} }
+    { Safety.Validate(m,m.Edition,false);Downloads download=new(http);string temp=dest+".part";try{using(ZipArchive zip=ZipFile.Open(temp,ZipArchiveMode.Create)){foreach(PackFile f in m.Files){ct.ThrowIfCancellationRequested();string c=Safety.Child(Root,"cache/"+f.Sha256.ToLowerInvariant());await download.Fetch(f,c,progress,ct);zip.CreateEntryFromFile(c,f.Path);}using StreamWriter w=new(zip.CreateEntry("INSTALACION.txt").Open());w.Write($"PRILATIX SKYMON BETA {m.Edition} {m.Version}\nMinecraft {m.Minecraft}, Fabric {m.Fabric}, Java21. Usar instancia limpia y launcher con autenticación oficial.\nServidor play.game-server.example:25566. No incluye Minecraft ni Java; tu launcher debe obtenerlos de fuentes oficiales.\n");}File.Move(temp,dest,true);}finally{if(File.Exists(temp))File.Delete(temp);} }
 }
