@@ -19,15 +19,15 @@ public sealed class MicrosoftLogin(HttpClient http, string clientId)
         using var code = await Form("devicecode?mkt=es-UY", new() { ["client_id"] = clientId, ["scope"] = Scope }, ct);
         if (code.RootElement.TryGetProperty("error", out _))
             throw new IOException("Microsoft rechazó la solicitud de acceso. Revisá el registro de la aplicación.");
-        var uri = S(code.RootElement, "verification_uri");
+        var uri = RequiredString(code.RootElement, "verification_uri");
         var parsed = new Uri(uri);
         // The address is shown to the player, so only https on microsoft.com, its subdomains or
         // login.microsoftonline.com is accepted.
         if (parsed.Scheme != "https" || !(parsed.Host == "microsoft.com" || parsed.Host.EndsWith(".microsoft.com") || parsed.Host == "login.microsoftonline.com"))
             throw new IOException("Microsoft devolvió una dirección no reconocida.");
         var expires = DateTimeOffset.UtcNow.AddSeconds(code.RootElement.GetProperty("expires_in").GetInt32());
-        prompt(new(S(code.RootElement, "user_code"), uri, expires));
-        var device = S(code.RootElement, "device_code");
+        prompt(new(RequiredString(code.RootElement, "user_code"), uri, expires));
+        var device = RequiredString(code.RootElement, "device_code");
         // Without an interval in the response, polling waits 5 seconds between requests.
         int seconds = code.RootElement.TryGetProperty("interval", out var iv) ? iv.GetInt32() : 5;
         while (DateTimeOffset.UtcNow < expires)
@@ -54,7 +54,7 @@ public sealed class MicrosoftLogin(HttpClient http, string clientId)
                         ? "El código venció. Iniciá sesión de nuevo."
                         : "Microsoft no pudo completar la autenticación. Revisá cuenta y configuración de la aplicación.");
             }
-            return await Minecraft(S(token.RootElement, "access_token"), S(token.RootElement, "refresh_token"), ct);
+            return await Minecraft(RequiredString(token.RootElement, "access_token"), RequiredString(token.RootElement, "refresh_token"), ct);
         }
         throw new IOException("El código de Microsoft venció.");
     }
@@ -72,14 +72,14 @@ public sealed class MicrosoftLogin(HttpClient http, string clientId)
         if (token.RootElement.TryGetProperty("error", out _))
             throw new IOException("La sesión venció. Volvé a iniciar sesión con Microsoft.");
         // When the response carries no new refresh token, the old one is kept in the session.
-        return await Minecraft(S(token.RootElement, "access_token"), token.RootElement.TryGetProperty("refresh_token", out var r) ? r.GetString() : refresh, ct);
+        return await Minecraft(RequiredString(token.RootElement, "access_token"), token.RootElement.TryGetProperty("refresh_token", out var r) ? r.GetString() : refresh, ct);
     }
 
     /// <summary>
     /// A property holding JSON null throws IOException, while a missing one throws
     /// KeyNotFoundException from GetProperty.
     /// </summary>
-    private static string S(JsonElement e, string name)
+    private static string RequiredString(JsonElement e, string name)
         => e.GetProperty(name).GetString() ?? throw new IOException("Respuesta de autenticación incompleta.");
     private void Configured()
     {
@@ -122,27 +122,27 @@ public sealed class MicrosoftLogin(HttpClient http, string clientId)
         }, ct);
         using var xsts = await Post("https://xsts.auth.xboxlive.com/xsts/authorize", new
         {
-            Properties = new { SandboxId = "RETAIL", UserTokens = new[] { S(xbox.RootElement, "Token") } },
+            Properties = new { SandboxId = "RETAIL", UserTokens = new[] { RequiredString(xbox.RootElement, "Token") } },
             RelyingParty = "rp://api.minecraftservices.com/",
             TokenType = "JWT"
         }, ct);
         // Only the first xui claim is read; uhs is required, while a missing or null xid becomes
         // an empty string.
         var xui = xsts.RootElement.GetProperty("DisplayClaims").GetProperty("xui")[0];
-        string uhs = S(xui, "uhs");
+        string uhs = RequiredString(xui, "uhs");
         string xuid = xui.TryGetProperty("xid", out var xid) ? xid.GetString() ?? "" : "";
         // The identity token joins the uhs and the XSTS token as "XBL3.0 x=uhs;token".
         using var mc = await Post("https://api.minecraftservices.com/authentication/login_with_xbox", new
         {
-            identityToken = "XBL3.0 x=" + uhs + ";" + S(xsts.RootElement, "Token")
+            identityToken = "XBL3.0 x=" + uhs + ";" + RequiredString(xsts.RootElement, "Token")
         }, ct);
-        string token = S(mc.RootElement, "access_token");
+        string token = RequiredString(mc.RootElement, "access_token");
         using var owns = await Get("https://api.minecraftservices.com/entitlements/mcstore", token, ct);
         // An empty items list means no Java license, and the profile is never requested.
         if (owns.RootElement.GetProperty("items").GetArrayLength() == 0)
             throw new IOException("Esta cuenta no tiene una licencia o suscripción activa de Minecraft Java.");
         using var profile = await Get("https://api.minecraftservices.com/minecraft/profile", token, ct);
-        return new MicrosoftSession(S(profile.RootElement, "name"), S(profile.RootElement, "id"), token, refresh, xuid);
+        return new MicrosoftSession(RequiredString(profile.RootElement, "name"), RequiredString(profile.RootElement, "id"), token, refresh, xuid);
     }
 }
 public sealed record DevicePrompt(string Code, string VerificationUri, DateTimeOffset Expires);
