@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     private bool busy, gameRunning; private readonly string data=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VIVI2Rennenex"); private MicrosoftSession? session; private string edition="lite";
     public MainWindow()
     {
-        InitializeComponent(); config=JsonIO.Read<Config>(Path.Combine(AppContext.BaseDirectory,"launcher-config.json")); http.DefaultRequestHeaders.UserAgent.ParseAdd("DORMERIO2Skymon/0.1.0"); store=new(this.data,http);
+        InitializeComponent(); config=JsonIO.Read<Config>(Path.Combine(AppContext.BaseDirectory,"launcher-config.json")); http.DefaultRequestHeaders.UserAgent.ParseAdd("DORMERIO2Skymon/0.1.0"); store=new(data,http);
         if(String.IsNullOrWhiteSpace(config.MicrosoftClientId)){LoginButton.Content="Microsoft · pendiente"; LoginButton.ToolTip="Falta el Client ID público de PRILATIX. No se piden contraseñas.";}
         Closing+=(s,e)=>{if(busy||gameRunning){e.Cancel=true;MessageBox.Show("Esperá a que termine la operación o cerrá Minecraft. Podés cancelar una descarga.","PRILATIX");}};
     }
@@ -190,7 +190,7 @@ public static class RuntimeVerification
     public static async Task Run(string root)
     {
         Directory.CreateDirectory(root);
-        var mc=new CmlLib.Core.MinecraftPath(root);
+        var mc=new MinecraftPath(root);
         var launcher=new MinecraftLauncher(mc);
         using var http=new HttpClient();
         // One 15-minute deadline covers every download in this check.
